@@ -132,7 +132,7 @@ namespace UnityBuilder
             Console.WriteLine("License robot. Select license type...");
 
             // A fixed 5 second pause before issuing the next transaction request.
-            await page.WaitForTimeoutAsync(c_pageTimeout);
+            await Task.Delay(c_pageTimeout);
 
             // Update the license type
             EventHandler<RequestEventArgs>? onRequest = null;
@@ -164,7 +164,7 @@ namespace UnityBuilder
         {
             Console.WriteLine("License robot. Download license file...");
 
-            await page.WaitForTimeoutAsync(c_pageTimeout);
+            await Task.Delay(c_pageTimeout);
 
             // Finally, download the license file
             EventHandler<RequestEventArgs>? onRequest = null;
@@ -203,7 +203,7 @@ namespace UnityBuilder
         {
             Console.WriteLine("License robot. Attach license request file...");
 
-            await page.WaitForTimeoutAsync(c_pageTimeout);
+            await Task.Delay(c_pageTimeout);
 
             // Set file to request data
             EventHandler<RequestEventArgs>? onRequest = null;
