@@ -29,8 +29,8 @@ namespace UnityBuilder
             process.Start();
             process.BeginOutputReadLine();
 
-            // Auto wait for process to exit
-            process.WaitForExit(waitTime);
+            // Auto wait for process to exit, then for the last asynchronous output lines
+            if (process.WaitForExit(waitTime)) process.WaitForExit();
 
             // Kill process if timeout is reached
             if (!process.HasExited)
