@@ -43,7 +43,7 @@ namespace UnityBuilder
                 // Retry withour first instance
                 if (i + 1 != c_retryCount)
                 {
-                    Console.WriteLine($"Failed at retrieving license. Waitng {c_retryDelaySeconds} seconds before retrying {c_retryCount - i} more times.");
+                    Console.WriteLine($"Failed at retrieving license. Waitng {c_retryDelaySeconds} seconds before retrying {c_retryCount - i - 1} more times.");
                     await Task.Delay(TimeSpan.FromSeconds(c_retryDelaySeconds));
                 }
             }
