@@ -12,7 +12,11 @@ namespace UnityBuilder
     {
         #region Constants
 
-        const string c_licensePage = "https://license.unity3d.com/manual";
+        /// <summary>
+        /// The license site; UNITY_LICENSE_HOST, when set, takes its place.
+        /// </summary>
+        static readonly string c_licenseHost = Environment.GetEnvironmentVariable("UNITY_LICENSE_HOST") ?? "https://license.unity3d.com";
+        static readonly string c_licensePage = $"{c_licenseHost}/manual";
         const int c_pageTimeout = 5000;
         const int c_retryCount = 3;
         const float c_retryDelaySeconds = 1f;
@@ -153,7 +157,7 @@ namespace UnityBuilder
             };
             page.Request += onRequest;
             // Let the request send
-            var response = await page.GoToAsync("https://license.unity3d.com/genesis/activation/update-transaction");
+            var response = await page.GoToAsync($"{c_licenseHost}/genesis/activation/update-transaction");
             await CheckResponse(response);
         }
 
@@ -181,7 +185,7 @@ namespace UnityBuilder
             };
             page.Request += onRequest;
             // Let the request send
-            var response = await page.GoToAsync("https://license.unity3d.com/genesis/activation/download-license");
+            var response = await page.GoToAsync($"{c_licenseHost}/genesis/activation/download-license");
             await CheckResponse(response);
 
             // Download Response
@@ -221,7 +225,7 @@ namespace UnityBuilder
             };
             page.Request += onRequest;
             // Let the request send
-            var response = await page.GoToAsync("https://license.unity3d.com/genesis/activation/create-transaction");
+            var response = await page.GoToAsync($"{c_licenseHost}/genesis/activation/create-transaction");
             await CheckResponse(response);
         }
 
