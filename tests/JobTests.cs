@@ -1,4 +1,9 @@
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System;
 using Xunit;
 
 namespace UnityBuilder.Tests
@@ -55,6 +60,47 @@ namespace UnityBuilder.Tests
             var player = Helpers.GetUnityProjectSettingsFromPath(Project)!.PlayerSettings;
 
             Assert.Equal(("Space Game", "Studio", "1.4.2"), (player.ProductName, player.CompanyName, player.Version));
+        }
+
+        [Fact]
+        public void ActivateFilesRequestWithLicenceSiteAndIsRefused()
+        {
+            // The robot's browser is Debian's Chromium, linked where the fetcher looks
+            Process.Start("bash", new[] { Path.Combine(Stubs, "link-chromium"), AppContext.BaseDirectory }).WaitForExit();
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            var server = Process.Start(new ProcessStartInfo(Path.Combine(Stubs, "license-server"), $"{port}") { RedirectStandardOutput = true })!;
+            server.StandardOutput.ReadLine();    // Listening
+
+            var folder = Directory.GetCurrentDirectory();
+            Environment.SetEnvironmentVariable("UNITY_LICENSE_HOST", $"http://127.0.0.1:{port}");
+            Directory.SetCurrentDirectory(Root);
+            try
+            {
+                Assert.Equal(0, Run("activate", "-i", Path.Combine(Stubs, "Editor", "2021.3.1f1", "Editor"), "-u", "dev@example.com", "-p", "secret"));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(folder);
+                server.Kill();
+                server.WaitForExit();
+            }
+
+            // The few lines the stand-in printed wait in its output pipe
+            var received = server.StandardOutput.ReadToEnd().Split('\n');
+            int Count(string request) => received.Count(line => line.StartsWith(request));
+            Assert.Equal(3, Count("POST /manual application/x-www-form-urlencoded dev@example.com"));
+            Assert.Equal(3, Count("POST /genesis/activation/create-transaction text/xml <?xml"));
+            Assert.Equal(3, Count("PUT /genesis/activation/update-transaction application/json {\"transaction\":{\"serial\":{\"type\":\"personal\"}}}"));
+            Assert.Equal(3, Count("POST /genesis/activation/download-license"));
+            Assert.Contains("retrying 2 more times", Output);
+            Assert.Contains("retrying 1 more times", Output);
+            Assert.Contains($"licence file {Path.Combine(Root, "Unity_v2021.3.1f1.ulf")} refused", Output);
+            Assert.Empty(Directory.GetFiles(Root));
         }
     }
 }
