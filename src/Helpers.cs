@@ -12,7 +12,7 @@ namespace UnityBuilder
 {
     public static class Helpers
     {
-        private const string c_licensePrefix = "Unity_v";
+        internal const string c_licensePrefix = "Unity_v";
         private const int c_defaultWaitTime = 60000; // 1 minute
         private const string c_projectSettingsFolder = "ProjectSettings";
         

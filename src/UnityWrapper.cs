@@ -14,7 +14,6 @@ namespace UnityBuilder
 
         const string c_defaultAppName = "Unity";
         const string c_xvfbAppName = "xvfb-run";
-        const string c_licensePrefix = "Unity_v";
 
         /// <summary>
         /// Runs without a window, quits when done and pipes the editor log to stdout.
@@ -87,7 +86,7 @@ namespace UnityBuilder
         public string GenerateLicenseFile()
         {
             RunBatchMode(Helpers.JoinParams("-createManualActivationFile"));
-            return Path.GetFullPath($"{c_licensePrefix}{Helpers.GetUnityVersionFromAlfDir()}.alf");
+            return Path.GetFullPath($"{Helpers.c_licensePrefix}{Helpers.GetUnityVersionFromAlfDir()}.alf");
         }
 
         /// <summary>
