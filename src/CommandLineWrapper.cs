@@ -18,6 +18,11 @@ namespace UnityBuilder
         public ProcessStartInfo ProcessInfo { get; private set; } = new();
 
         /// <summary>
+        /// Whether the executable was found.
+        /// </summary>
+        public bool IsValid { get; }
+
+        /// <summary>
         /// Accepts either the executable itself or its containing folder. If neither exists, only
         /// an error is logged and FileName stays unset, so construction still succeeds.
         /// </summary>
@@ -56,6 +61,8 @@ namespace UnityBuilder
             {
                 Debug.LogError($"Failed to locate {defaultAppName} installation at path: {applicationPath}");
             }
+
+            IsValid = File.Exists(ProcessInfo.FileName);
         }
 
         /// <summary>

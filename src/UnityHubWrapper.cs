@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 
 namespace UnityBuilder
 {
@@ -25,18 +24,8 @@ namespace UnityBuilder
 
         #endregion
 
-        #region Properties
-
-        /// <summary>
-        /// Whether the Hub executable was found.
-        /// </summary>
-        public bool IsValid { get; }
-
-        #endregion
-
         public UnityHubWrapper(string hubPath) : base(hubPath, c_defaultAppName)
         {
-            IsValid = File.Exists(ProcessInfo.FileName);
         }
 
         #region Methods

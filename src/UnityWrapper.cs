@@ -31,19 +31,8 @@ namespace UnityBuilder
 
         #endregion
 
-        #region Properties
-
-        /// <summary>
-        /// Whether the Unity executable was found.
-        /// </summary>
-        public bool IsValid { get; }
-
-        #endregion
-
         public UnityWrapper(string path, bool useXvfb = false) : base(path, c_defaultAppName)
         {
-            IsValid = File.Exists(ProcessInfo.FileName);
-
             if (useXvfb)
             {
                 // Start the editor inside a virtual X server on a free display
