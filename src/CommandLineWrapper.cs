@@ -44,8 +44,8 @@ namespace UnityBuilder
 
             // Capture output
             ProcessInfo.RedirectStandardError = true;
-            // Both streams are redirected; stdout is read asynchronously in
-            // StartAndWaitForProcess, which requires this flag.
+            // Both streams are redirected and read asynchronously in StartAndWaitForProcess,
+            // which requires these flags; an unread stream fills up and blocks the child.
             ProcessInfo.RedirectStandardOutput = true;
 
             if (File.Exists(applicationPath))

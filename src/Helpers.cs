@@ -24,10 +24,11 @@ namespace UnityBuilder
         /// </summary>
         public static void StartAndWaitForProcess(Process process, int waitTime = c_defaultWaitTime)
         {
-            // BeginOutputReadLine must come after Start and needs RedirectStandardOutput, which
-            // the wrapper sets.
+            // BeginOutputReadLine and BeginErrorReadLine must come after Start and need the
+            // streams redirected, which the wrapper does.
             process.Start();
             process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
 
             // Auto wait for process to exit, then for the last asynchronous output lines
             if (process.WaitForExit(waitTime)) process.WaitForExit();

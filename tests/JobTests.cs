@@ -41,6 +41,12 @@ namespace UnityBuilder.Tests
         {
             Assert.Equal(0, Run("build", "-h", Stubs, "-p", Project, "-m", "Some.Method"));
             Assert.Contains($"executing Some.Method in {Project}", Output);
+
+            // A Hub that writes much to its error stream is not blocked on it
+            var hub = Path.Combine(Root, "Unity Hub");
+            File.WriteAllText(hub, $"#!/usr/bin/env bash\nhead -c 200000 /dev/zero >&2\nexec \"{Stubs}/Unity Hub\" \"$@\"\n");
+            File.SetUnixFileMode(hub, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            Assert.Equal(0, Run("build", "-h", hub, "-p", Project, "-m", "Some.Method"));
         }
 
         [Fact]
