@@ -106,7 +106,9 @@ namespace UnityBuilder
         {
             if (CurrentProcess != null)
             {
-                // Close releases the resources this Process object holds.
+                // Kill the child and its helpers if still running, then release the resources
+                // this Process object holds.
+                CurrentProcess.Kill(entireProcessTree: true);
                 CurrentProcess.Close();
             }
         }
