@@ -235,7 +235,7 @@ namespace UnityBuilder
         /// <summary>
         /// Locates the local IP address of the machine.
         /// </summary>
-        public static System.Net.IPAddress? GetLocalIP()
+        public static IPAddress? GetLocalIP()
         {
             var host = Dns.GetHostEntry(Dns.GetHostName());
             if (host.AddressList.Length == 0)

@@ -221,7 +221,7 @@ namespace UnityBuilder
             string? projectVersion = Helpers.GetUnityVersionFromProjectPath(opts.ProjectPath);
             if (string.IsNullOrEmpty(projectVersion)) return 1;
 
-            System.Console.WriteLine(projectVersion);
+            Console.WriteLine(projectVersion);
 
             return 0;
         }
