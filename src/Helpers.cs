@@ -131,13 +131,12 @@ namespace UnityBuilder
                 return null;
             }
 
-            var fileName = Path.GetFileNameWithoutExtension(alfFile);
-            var version = fileName;
+            var version = Path.GetFileNameWithoutExtension(alfFile);
 
             // Strips as many characters as the prefix has, without checking them.
             // "Unity_v2021.3.1f1" gives "2021.3.1f1". Names shorter than the prefix are returned
             // unchanged.
-            if (version.Length >= c_licensePrefix.Length) version = fileName.Remove(0, c_licensePrefix.Length);
+            if (version.Length >= c_licensePrefix.Length) version = version.Remove(0, c_licensePrefix.Length);
 
             return version;
         }
