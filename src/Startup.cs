@@ -191,18 +191,18 @@ namespace UnityBuilder
                 Directory.Move(namedCacheLibraryPath, opts.LibraryLocation);
 
                 // Remove named cache if is empty
-                var namedCacheLibraryFiles = Directory.GetDirectories(namedCachePath);
+                var namedCacheFolders = Directory.GetDirectories(namedCachePath);
                 // Only subfolders are counted; loose files do not keep the folder, and the
                 // recursive delete removes them.
-                if (namedCacheLibraryFiles.Length == 0)
+                if (namedCacheFolders.Length == 0)
                 {
                     Directory.Delete(namedCachePath, recursive: true);
                 }
 
                 // Remove cache if is empty
-                var cacheFiles = Directory.GetDirectories(cachePath);
+                var cacheFolders = Directory.GetDirectories(cachePath);
                 // The shared ".librarycache" root is removed once no named cache is left in it.
-                if (cacheFiles.Length == 0)
+                if (cacheFolders.Length == 0)
                 {
                     Directory.Delete(cachePath, recursive: true);
                 }
